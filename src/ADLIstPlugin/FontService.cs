@@ -235,6 +235,10 @@ namespace FindFramesPlugin.Services
                     }
                     break;
 
+                case Table table:
+                    ApplyStyleToTable(table, targetStyleId, ref tablesChanged);
+                    break;
+
                 case BlockReference blockRef:
                     if (blockRef.AttributeCollection != null)
                     {
@@ -255,10 +259,6 @@ namespace FindFramesPlugin.Services
                             }
                         }
                     }
-                    break;
-
-                case Table table:
-                    ApplyStyleToTable(table, targetStyleId, ref tablesChanged);
                     break;
 
                 case MLeader mLeader:
@@ -359,7 +359,7 @@ namespace FindFramesPlugin.Services
             ReplaceAllFontsWithFont(db, ed, "ISOCPEUR");
         }
 
-        private ObjectId GetOrCreateFontStyle(Database db, Transaction tr, string fontName)
+        public ObjectId GetOrCreateFontStyle(Database db, Transaction tr, string fontName)
         {
             TextStyleTable textStyleTable = tr.GetObject(db.TextStyleTableId, OpenMode.ForWrite) as TextStyleTable;
 
