@@ -314,7 +314,7 @@ namespace FindFramesPlugin
             if (result != DialogResult.OK) return false;
 
             // Пользователь выбрал "вручную" - требуем выбрать масштаб в панели Ribbon
-            if (dlg.SelectedMode == FindListPlugin.UI.ScaleDetectionDialog.DetectionMode.Manual)
+            if (dlg.SelectedMode == FindListPlugin.UI.ScaleDetectionMode.Manual)
             {
                 ed.WriteMessage("\nВыберите масштаб в панели 'Масштаб поиска' и запустите команду снова.");
                 return false;

@@ -62,9 +62,23 @@ namespace Autodesk.Windows
 
     public class RibbonButton : RibbonCommandItem
     {
+        // Поля типа object: класс загружается и там, где WPF нет (Mono)
+        private object _orientation;
+        private object _largeImage;
+
         public RibbonItemSize Size { get; set; }
-        public System.Windows.Controls.Orientation Orientation { get; set; }
-        public System.Windows.Media.ImageSource LargeImage { get; set; }
+
+        public System.Windows.Controls.Orientation Orientation
+        {
+            get => (System.Windows.Controls.Orientation)(_orientation ?? default(System.Windows.Controls.Orientation));
+            set => _orientation = value;
+        }
+
+        public System.Windows.Media.ImageSource LargeImage
+        {
+            get => (System.Windows.Media.ImageSource)_largeImage;
+            set => _largeImage = value;
+        }
     }
 
     public class RibbonCheckBox : RibbonCommandItem

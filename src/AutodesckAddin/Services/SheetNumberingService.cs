@@ -5,7 +5,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.EditorInput;
 using FindFramesPlugin.Models;
-using FindFramesPlugin.Utils;
 
 namespace FindFramesPlugin.Services
 {

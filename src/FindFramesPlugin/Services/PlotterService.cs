@@ -128,7 +128,7 @@ namespace FindFramesPlugin.Services
             foreach (var media in availableMedia)
             {
                 var match = System.Text.RegularExpressions.Regex.Match(
-                    media, @"(\d+(?:\.\d+)?)\s*[x×_]\s*(\d+(?:\.\d+)?)", 
+                    media, @"(\d+(?:\.\d+)?)[\s_]*[x×_][\s_]*(\d+(?:\.\d+)?)", 
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 
                 if (match.Success)
