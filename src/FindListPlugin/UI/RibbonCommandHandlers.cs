@@ -37,37 +37,58 @@ namespace FindListPlugin.UI
 
     public class CreateLayoutsCommandHandler : SendCommandHandler
     {
-        public CreateLayoutsCommandHandler() : base("FINDANDCREATELAYOUTS") { }
+        public CreateLayoutsCommandHandler()
+            : base("FINDANDCREATELAYOUTS")
+        {
+        }
     }
 
     public class FindFramesCommandHandler : SendCommandHandler
     {
-        public FindFramesCommandHandler() : base("FINDFRAMES") { }
+        public FindFramesCommandHandler()
+            : base("FINDFRAMES")
+        {
+        }
     }
 
     public class DeleteLayoutsCommandHandler : SendCommandHandler
     {
-        public DeleteLayoutsCommandHandler() : base("DELETEGENERATEDLAYOUTS") { }
+        public DeleteLayoutsCommandHandler()
+            : base("DELETEGENERATEDLAYOUTS")
+        {
+        }
     }
 
     public class StampParametersCommandHandler : SendCommandHandler
     {
-        public StampParametersCommandHandler() : base("EDITSTAMPPARAMETERS") { }
+        public StampParametersCommandHandler()
+            : base("EDITSTAMPPARAMETERS")
+        {
+        }
     }
 
     public class ReplaceFontsCommandHandler : SendCommandHandler
     {
-        public ReplaceFontsCommandHandler() : base("SETISOCPEUR") { }
+        public ReplaceFontsCommandHandler()
+            : base("SETISOCPEUR")
+        {
+        }
     }
 
     public class ActivateLicenseCommandHandler : SendCommandHandler
     {
-        public ActivateLicenseCommandHandler() : base("ACTIVATELICENSE") { }
+        public ActivateLicenseCommandHandler()
+            : base("ACTIVATELICENSE")
+        {
+        }
     }
 
     public class LicenseStatusCommandHandler : SendCommandHandler
     {
-        public LicenseStatusCommandHandler() : base("SHOWLICENSEINFO") { }
+        public LicenseStatusCommandHandler()
+            : base("SHOWLICENSEINFO")
+        {
+        }
     }
 
     /// <summary>

@@ -3,16 +3,16 @@ using System;
 namespace FindListPlugin.Licensing
 {
     /// <summary>
-    /// Сохранённая лицензия для показа пользователю: скрытый ключ и дата активации
+    /// Сохранённая лицензия: ключ (для показа пользователю — скрытый) и дата активации
     /// </summary>
     public class LicenseInfo
     {
-        public string MaskedKey { get; }
+        public string Key { get; }
         public DateTime? ActivatedAt { get; }
 
-        public LicenseInfo(string maskedKey, DateTime? activatedAt)
+        public LicenseInfo(string key, DateTime? activatedAt)
         {
-            MaskedKey = maskedKey;
+            Key = key;
             ActivatedAt = activatedAt;
         }
     }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace FindListPlugin.Licensing
 {
@@ -56,7 +57,7 @@ namespace FindListPlugin.Licensing
                     { "key", stored.Key },
                     { "machineId", GetMachineId() }
                 });
-                return response.IsSuccess && IsTrue(response.Fields, "valid");
+                return response.IsSuccess && JsonField(response.Body, "valid") == "true";
             }
             catch
             {
@@ -91,13 +92,8 @@ namespace FindListPlugin.Licensing
                 return new LicenseActivationResult(false, $"Не удалось связаться с сервером лицензий: {ex.Message}");
             }
 
-            response.Fields.TryGetValue("message", out string message);
-            if (message == "null")
-            {
-                message = null;
-            }
-
-            if (response.IsSuccess && IsTrue(response.Fields, "success"))
+            string message = JsonField(response.Body, "message");
+            if (response.IsSuccess && JsonField(response.Body, "success") == "true")
             {
                 try
                 {
@@ -155,13 +151,7 @@ namespace FindListPlugin.Licensing
 
         // ==================== ХРАНЕНИЕ ====================
 
-        private class StoredLicense
-        {
-            public string Key;
-            public DateTime? ActivatedAt;
-        }
-
-        private static StoredLicense ReadStoredLicense()
+        private static LicenseInfo ReadStoredLicense()
         {
             try
             {
@@ -170,20 +160,20 @@ namespace FindListPlugin.Licensing
                     return null;
                 }
 
-                var fields = ParseJsonObject(File.ReadAllText(LicenseFilePath, Encoding.UTF8));
-                if (!fields.TryGetValue("key", out string key) || string.IsNullOrWhiteSpace(key))
+                string json = File.ReadAllText(LicenseFilePath, Encoding.UTF8);
+                string key = JsonField(json, "key");
+                if (string.IsNullOrWhiteSpace(key))
                 {
                     return null;
                 }
 
                 DateTime? activatedAt = null;
-                if (fields.TryGetValue("activatedAt", out string dateStr) &&
-                    DateTime.TryParse(dateStr, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime date))
+                if (DateTime.TryParse(JsonField(json, "activatedAt"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime date))
                 {
                     activatedAt = date;
                 }
 
-                return new StoredLicense { Key = key, ActivatedAt = activatedAt };
+                return new LicenseInfo(key, activatedAt);
             }
             catch
             {
@@ -212,7 +202,7 @@ namespace FindListPlugin.Licensing
         private class ServerResponse
         {
             public int StatusCode;
-            public Dictionary<string, string> Fields;
+            public string Body;
 
             public bool IsSuccess
             {
@@ -226,19 +216,12 @@ namespace FindListPlugin.Licensing
         /// </summary>
         private ServerResponse Post(string path, Dictionary<string, string> body)
         {
-            var sb = new StringBuilder("{");
-            bool first = true;
+            var fields = new List<string>();
             foreach (var kv in body)
             {
-                if (!first)
-                {
-                    sb.Append(",");
-                }
-                sb.Append($"\"{EscapeJson(kv.Key)}\":\"{EscapeJson(kv.Value ?? "")}\"");
-                first = false;
+                fields.Add($"\"{kv.Key}\":\"{EscapeJson(kv.Value ?? "")}\"");
             }
-            sb.Append("}");
-            byte[] data = Encoding.UTF8.GetBytes(sb.ToString());
+            byte[] data = Encoding.UTF8.GetBytes("{" + string.Join(",", fields) + "}");
 
             var request = (HttpWebRequest)WebRequest.Create(_apiBaseUrl + path);
             request.Method = "POST";
@@ -266,198 +249,29 @@ namespace FindListPlugin.Licensing
             using (response)
             using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
             {
-                Dictionary<string, string> fields;
-                try
-                {
-                    fields = ParseJsonObject(reader.ReadToEnd());
-                }
-                catch
-                {
-                    fields = new Dictionary<string, string>();
-                }
-                return new ServerResponse { StatusCode = (int)response.StatusCode, Fields = fields };
+                return new ServerResponse { StatusCode = (int)response.StatusCode, Body = reader.ReadToEnd() };
             }
-        }
-
-        private static bool IsTrue(Dictionary<string, string> fields, string name)
-        {
-            return fields.TryGetValue(name, out string value) && value == "true";
         }
 
         // ==================== JSON ====================
 
         /// <summary>
-        /// Разбирает поля верхнего уровня JSON-объекта: строки — без кавычек и экранирования,
-        /// остальные значения (true, числа, вложенные объекты) — как есть
+        /// Значение поля верхнего уровня JSON: строка — без кавычек и экранирования,
+        /// иначе как есть (true, число); null — поля нет
         /// </summary>
-        private static Dictionary<string, string> ParseJsonObject(string json)
+        private static string JsonField(string json, string name)
         {
-            var result = new Dictionary<string, string>(StringComparer.Ordinal);
-            int i = 0;
-            SkipWhitespace(json, ref i);
-            if (i >= json.Length || json[i] != '{')
+            var match = Regex.Match(json ?? "", "\"" + name + "\"\\s*:\\s*(?:\"(?<s>(?:[^\"\\\\]|\\\\.)*)\"|(?<v>[^,}\\s]+))");
+            if (!match.Success)
             {
-                throw new FormatException("Ожидался JSON-объект");
+                return null;
             }
-            i++;
-
-            while (true)
-            {
-                SkipWhitespace(json, ref i);
-                if (i < json.Length && json[i] == '}')
-                {
-                    break;
-                }
-
-                string name = ReadJsonString(json, ref i);
-                SkipWhitespace(json, ref i);
-                if (i >= json.Length || json[i] != ':')
-                {
-                    throw new FormatException("Ожидался символ ':'");
-                }
-                i++;
-                SkipWhitespace(json, ref i);
-
-                string value;
-                if (i < json.Length && json[i] == '"')
-                {
-                    value = ReadJsonString(json, ref i);
-                }
-                else
-                {
-                    int start = i;
-                    int depth = 0;
-                    bool inString = false;
-                    for (; i < json.Length; i++)
-                    {
-                        char c = json[i];
-                        if (inString)
-                        {
-                            if (c == '\\')
-                            {
-                                i++;
-                            }
-                            else if (c == '"')
-                            {
-                                inString = false;
-                            }
-                            continue;
-                        }
-                        if (c == '"')
-                        {
-                            inString = true;
-                        }
-                        else if (c == '{' || c == '[')
-                        {
-                            depth++;
-                        }
-                        else if (c == '}' || c == ']')
-                        {
-                            if (depth == 0)
-                            {
-                                break;
-                            }
-                            depth--;
-                        }
-                        else if (c == ',' && depth == 0)
-                        {
-                            break;
-                        }
-                    }
-                    value = json.Substring(start, i - start).Trim();
-                }
-                result[name] = value;
-
-                SkipWhitespace(json, ref i);
-                if (i < json.Length && json[i] == ',')
-                {
-                    i++;
-                    continue;
-                }
-                if (i < json.Length && json[i] == '}')
-                {
-                    break;
-                }
-                throw new FormatException("Некорректный JSON");
-            }
-            return result;
-        }
-
-        private static void SkipWhitespace(string json, ref int i)
-        {
-            while (i < json.Length && char.IsWhiteSpace(json[i]))
-            {
-                i++;
-            }
-        }
-
-        private static string ReadJsonString(string json, ref int i)
-        {
-            if (i >= json.Length || json[i] != '"')
-            {
-                throw new FormatException("Ожидалась строка");
-            }
-            i++;
-
-            var sb = new StringBuilder();
-            while (i < json.Length)
-            {
-                char c = json[i++];
-                if (c == '"')
-                {
-                    return sb.ToString();
-                }
-                if (c != '\\')
-                {
-                    sb.Append(c);
-                    continue;
-                }
-                if (i >= json.Length)
-                {
-                    break;
-                }
-
-                char esc = json[i++];
-                switch (esc)
-                {
-                    case 'n': sb.Append('\n'); break;
-                    case 'r': sb.Append('\r'); break;
-                    case 't': sb.Append('\t'); break;
-                    case 'b': sb.Append('\b'); break;
-                    case 'f': sb.Append('\f'); break;
-                    case 'u':
-                        if (i + 4 > json.Length)
-                        {
-                            throw new FormatException("Некорректная escape-последовательность");
-                        }
-                        sb.Append((char)int.Parse(json.Substring(i, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture));
-                        i += 4;
-                        break;
-                    default: sb.Append(esc); break;
-                }
-            }
-            throw new FormatException("Незакрытая строка");
+            return match.Groups["s"].Success ? Regex.Unescape(match.Groups["s"].Value) : match.Groups["v"].Value;
         }
 
         private static string EscapeJson(string s)
         {
-            var sb = new StringBuilder();
-            foreach (char c in s)
-            {
-                if (c == '\\' || c == '"')
-                {
-                    sb.Append('\\').Append(c);
-                }
-                else if (c < ' ')
-                {
-                    sb.Append("\\u").Append(((int)c).ToString("x4"));
-                }
-                else
-                {
-                    sb.Append(c);
-                }
-            }
-            return sb.ToString();
+            return s.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
     }
 }

@@ -85,7 +85,7 @@ namespace FindListPlugin.UI
                 _statusLabel.ForeColor = Color.OrangeRed;
             }
 
-            _keyLabel.Text = $"Ключ: {info.MaskedKey}";
+            _keyLabel.Text = $"Ключ: {info.Key}";
             _dateLabel.Text = info.ActivatedAt.HasValue
                 ? $"Дата активации: {info.ActivatedAt.Value:dd.MM.yyyy HH:mm}"
                 : "Дата активации: неизвестна";
