@@ -137,7 +137,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             var block = new BlockTableRecord { Name = BlockTableRecord.PaperSpace + (_paperSpaces++ == 0 ? "" : (_paperSpaces - 1).ToString()) };
             Blocks.Add(block);
-            var layout = new Layout { LayoutName = name, BlockTableRecordId = block.ObjectId, TabOrder = Layouts.Count };
+            var layout = new Layout { LayoutName = name, BlockTableRecordId = block.ObjectId };
             AddObject(layout);
             block.LayoutId = layout.ObjectId;
             Layouts.SetAt(name, layout);
@@ -183,16 +183,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public DBObject GetObject(ObjectId id, OpenMode mode)
         {
-            return GetObject(id, mode, false);
-        }
-
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
-        {
             if (id.IsNull)
             {
                 throw new Runtime.Exception(ErrorStatus.NullObjectId);
             }
-            if (id.IsErased && !openErased)
+            if (id.IsErased)
             {
                 throw new Runtime.Exception(ErrorStatus.WasErased);
             }
@@ -208,11 +203,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public void Commit()
-        {
-            _manager.Close(this);
-        }
-
-        public void Abort()
         {
             _manager.Close(this);
         }

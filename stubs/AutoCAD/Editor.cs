@@ -46,10 +46,8 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptCornerOptions(string message, Point3d basePoint)
             : base(message)
         {
-            BasePoint = basePoint;
         }
 
-        public Point3d BasePoint { get; }
         public bool UseDashedLine { get; set; }
     }
 

@@ -132,8 +132,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point3d Position { get; set; }
         public ObjectId BlockTableRecord { get; internal set; }
-        public double Rotation { get; set; }
-        public double ScaleFactor { get; set; } = 1.0;
+        internal double Rotation { get; set; }
+        internal double ScaleFactor { get; set; } = 1.0;
         public AttributeCollection AttributeCollection { get; }
 
         public Matrix3d BlockTransform =>

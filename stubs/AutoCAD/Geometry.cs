@@ -14,8 +14,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double X { get; }
         public double Y { get; }
-
-        public override string ToString() => $"({X},{Y})";
     }
 
     public struct Vector3d
@@ -48,8 +46,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double Z { get; }
 
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
-
-        public override string ToString() => $"({X},{Y},{Z})";
     }
 
     /// <summary>Аффинное преобразование: 3x3 линейная часть и перенос.</summary>
@@ -66,14 +62,14 @@ namespace Autodesk.AutoCAD.Geometry
 
         private double[] M => _m ?? Identity._m;
 
-        public static Matrix3d Displacement(Vector3d v) =>
+        internal static Matrix3d Displacement(Vector3d v) =>
             new Matrix3d(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z });
 
-        public static Matrix3d Scaling(double s, Point3d center) =>
+        internal static Matrix3d Scaling(double s, Point3d center) =>
             new Matrix3d(new double[] { s, 0, 0, center.X * (1 - s), 0, s, 0, center.Y * (1 - s), 0, 0, s, center.Z * (1 - s) });
 
         /// <summary>Поворот вокруг оси Z, проходящей через center (ось axis учитывается только по знаку Z).</summary>
-        public static Matrix3d Rotation(double angle, Vector3d axis, Point3d center)
+        internal static Matrix3d Rotation(double angle, Vector3d axis, Point3d center)
         {
             double a = axis.Z < 0 ? -angle : angle;
             double c = Math.Cos(a), s = Math.Sin(a);
@@ -121,7 +117,7 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d MinPoint { get; private set; }
         public Point3d MaxPoint { get; private set; }
 
-        public void AddPoint(Point3d p)
+        internal void AddPoint(Point3d p)
         {
             MinPoint = new Point3d(Math.Min(MinPoint.X, p.X), Math.Min(MinPoint.Y, p.Y), Math.Min(MinPoint.Z, p.Z));
             MaxPoint = new Point3d(Math.Max(MaxPoint.X, p.X), Math.Max(MaxPoint.Y, p.Y), Math.Max(MaxPoint.Z, p.Z));

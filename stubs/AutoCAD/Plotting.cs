@@ -60,14 +60,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public PlotSettings(bool modelType)
         {
-            ModelType = modelType;
         }
 
         internal PlotSettings()
         {
         }
 
-        public bool ModelType { get; private set; }
         public string PlotConfigurationName { get; internal set; } = "None";
         public string CanonicalMediaName { get; internal set; } = "";
         public PlotRotation PlotRotation { get; internal set; }
@@ -101,7 +99,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void CopyFrom(PlotSettings source)
         {
-            ModelType = source.ModelType;
             PlotConfigurationName = source.PlotConfigurationName;
             CanonicalMediaName = source.CanonicalMediaName;
             PlotRotation = source.PlotRotation;
@@ -122,7 +119,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public string LayoutName { get; internal set; }
         public ObjectId BlockTableRecordId { get; internal set; }
-        public int TabOrder { get; internal set; }
         public bool DrawViewportsFirst { get; set; }
 
         /// <summary>Лист уже был текущим (получил свой видовой экран листа №1).</summary>

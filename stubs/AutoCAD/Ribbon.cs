@@ -47,7 +47,6 @@ namespace Autodesk.Windows
 
     public class RibbonItem
     {
-        public string Id { get; set; }
         public string Text { get; set; }
         public bool ShowText { get; set; }
         public bool IsEnabled { get; set; } = true;

@@ -18,8 +18,7 @@ namespace Autodesk.AutoCAD.Runtime
         DuplicateKey,
         InvalidInput,
         InvalidIndex,
-        InvalidExtents,
-        FileNotFound
+        InvalidExtents
     }
 
     public class Exception : System.Exception
