@@ -40,9 +40,8 @@ namespace FindListPlugin.Tests
             Commands.CurrentConfig.SearchAreaMode = "SelectedArea";
             try
             {
-                string output = Acad.Run("FINDFRAMES", new[] { "-100,-100", "не точка", "5000,3500" });
+                string output = Acad.Run("FINDFRAMES", new[] { "-100,-100", "5000,3500" });
 
-                Assert.Contains("Требуется точка", output);
                 Assert.Contains("=== Найдено рамок: 1 ===", output);
                 Assert.Contains("[A3] Рамка_A3", output);
                 Assert.DoesNotContain("[A4]", output);

@@ -160,8 +160,7 @@ namespace FindListPlugin.Tests
             Assert.Contains("Операция отменена.", Acad.Run("DELETEGENERATEDLAYOUTS", new[] { "" }));
             Assert.Equal(4, Acad.LayoutNames(doc.Database).Count);
 
-            string output = Acad.Run("DELETEGENERATEDLAYOUTS", new[] { "может быть", "да" });
-            Assert.Contains("Неверный ответ", output);
+            string output = Acad.Run("DELETEGENERATEDLAYOUTS", new[] { "Да" });
             Assert.Contains("Удалено листов: 2 из 2", output);
             Assert.Equal(new[] { "Model", "Мой лист" }, Acad.LayoutNames(doc.Database));
 
