@@ -129,6 +129,24 @@ namespace FindListPlugin.Tests
         }
 
         [Fact]
+        public void Unload_StopsLoadingScaleOnDocumentActivation()
+        {
+            Acad.Open("frames.txt", 0);
+            Autodesk.AutoCAD.Runtime.ExtensionLoader.Unload();
+            try
+            {
+                Acad.Open("frames.txt", 50);
+                Assert.Equal(0, Commands.CurrentConfig.SelectedScale);
+            }
+            finally
+            {
+                new Commands().Initialize();
+            }
+            Acad.Open("frames.txt", 50);
+            Assert.Equal(50, Commands.CurrentConfig.SelectedScale);
+        }
+
+        [Fact]
         public void RibbonButtons_SendTheirCommands_CheckBoxHandsItselfIn()
         {
             Acad.Open("frames.txt", 10);
