@@ -135,7 +135,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 throw new Runtime.Exception(ErrorStatus.DuplicateKey, $"Лист '{name}' уже существует");
             }
-            var block = new BlockTableRecord { Name = BlockTableRecord.PaperSpace + (_paperSpaces++ == 0 ? "" : (_paperSpaces - 1).ToString()) };
+            var block = new BlockTableRecord { Name = BlockTableRecord.PaperSpace + _paperSpaces++ };
             Blocks.Add(block);
             var layout = new Layout { LayoutName = name, BlockTableRecordId = block.ObjectId };
             AddObject(layout);
