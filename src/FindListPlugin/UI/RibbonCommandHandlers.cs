@@ -6,17 +6,10 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace FindListPlugin.UI
 {
     /// <summary>
-    /// Кнопка ленты: отправляет свою команду в командную строку AutoCAD
+    /// Элемент ленты, всегда доступный для нажатия
     /// </summary>
-    public abstract class SendCommandHandler : ICommand
+    public abstract class RibbonItemCommandHandler : ICommand
     {
-        private readonly string _commandName;
-
-        protected SendCommandHandler(string commandName)
-        {
-            _commandName = commandName;
-        }
-
         // Кнопка всегда доступна, событие не возникает
         public event EventHandler CanExecuteChanged
         {
@@ -29,7 +22,22 @@ namespace FindListPlugin.UI
             return true;
         }
 
-        public void Execute(object parameter)
+        public abstract void Execute(object parameter);
+    }
+
+    /// <summary>
+    /// Кнопка ленты: отправляет свою команду в командную строку AutoCAD
+    /// </summary>
+    public abstract class SendCommandHandler : RibbonItemCommandHandler
+    {
+        private readonly string _commandName;
+
+        protected SendCommandHandler(string commandName)
+        {
+            _commandName = commandName;
+        }
+
+        public override void Execute(object parameter)
         {
             Application.DocumentManager.MdiActiveDocument?.SendStringToExecute(_commandName + " ", true, false, false);
         }
@@ -94,7 +102,7 @@ namespace FindListPlugin.UI
     /// <summary>
     /// Флажок ленты: передаёт себя в действие (флажок приходит параметром команды)
     /// </summary>
-    public class RibbonCheckBoxCommandHandler : ICommand
+    public class RibbonCheckBoxCommandHandler : RibbonItemCommandHandler
     {
         private readonly Action<RibbonCheckBox> _action;
 
@@ -103,19 +111,7 @@ namespace FindListPlugin.UI
             _action = action;
         }
 
-        // Кнопка всегда доступна, событие не возникает
-        public event EventHandler CanExecuteChanged
-        {
-            add { }
-            remove { }
-        }
-
-        public bool CanExecute(object parameter)
-        {
-            return true;
-        }
-
-        public void Execute(object parameter)
+        public override void Execute(object parameter)
         {
             if (parameter is RibbonCheckBox checkBox)
             {
