@@ -106,7 +106,7 @@ namespace Autodesk.AutoCAD.EditorInput
             _document = document;
         }
 
-        public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
+        public Matrix3d CurrentUserCoordinateSystem { get; } = Matrix3d.Identity;
 
         /// <summary>Видовой экран текущего пространства (первый в его блоке).</summary>
         public ObjectId CurrentViewportObjectId

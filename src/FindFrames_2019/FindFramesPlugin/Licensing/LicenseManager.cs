@@ -126,7 +126,7 @@ namespace FindListPlugin.Licensing
         /// <summary>
         /// Идентификатор компьютера: SHA-256 от имени компьютера и пользователя
         /// </summary>
-        public static string GetMachineId()
+        private static string GetMachineId()
         {
             using (var sha = SHA256.Create())
             {
