@@ -111,14 +111,14 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
 
-        /// <summary>Скрытое окно WinForms — владелец модальных диалогов.</summary>
+        /// <summary>Скрытое окно WinForms — владелец модальных диалогов; как окно AutoCAD, занимает рабочую область экрана.</summary>
         public static Form MainWindow
         {
             get
             {
                 if (_mainWindow == null)
                 {
-                    _mainWindow = new Form { Text = "AutoCAD (заглушка)", ShowInTaskbar = false };
+                    _mainWindow = new Form { Text = "AutoCAD (заглушка)", ShowInTaskbar = false, Bounds = Screen.PrimaryScreen.WorkingArea };
                 }
                 return _mainWindow;
             }
