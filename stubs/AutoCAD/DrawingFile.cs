@@ -3,6 +3,7 @@
 //   STYLE | имя | файл шрифта          BLOCK | имя [| имя динамического блока] … END
 //   LINE x1 y1 x2 y2                   PLINE x1 y1 x2 y2 … [| closed]
 //   TEXT x y h | текст                 MTEXT x y h | содержимое        ATTDEF x y h | тег | значение
+//   (последнее текстовое поле TEXT, MTEXT, CELL, ATTDEF, ATTRIB — до конца строки, вместе с "|")
 //   INSERT x y [масштаб [поворот°]] | блок, за ней строки ATTRIB | тег | значение
 //   TABLE x y строк столбцов высотаСтроки ширинаСтолбца, за ней строки CELL строка столбец | текст
 //   LAYOUT | имя                       существующий лист
@@ -46,6 +47,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     throw new FormatException($"{path}:{lineNumber}: ожидались числа: {line}");
                 }
                 string field(int i) => i < fields.Length ? fields[i] : "";
+                // последнее текстовое поле записи — до конца строки, вместе с "|" (коды шрифта MText: {\fArial|b1;…})
+                string rest(int i) => bar < 0 ? "" : line.Substring(bar + 1).Split(new[] { '|' }, i + 1).ElementAtOrDefault(i)?.Trim() ?? "";
                 Point3d at(int i) => new Point3d(n[i], n[i + 1], 0);
 
                 switch (head.Length > 0 ? head[0].ToUpperInvariant() : "")
@@ -77,13 +80,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         space.AppendEntity(polyline);
                         break;
                     case "TEXT":
-                        space.AppendEntity(new DBText { Position = at(0), Height = n[2], TextString = field(0) });
+                        space.AppendEntity(new DBText { Position = at(0), Height = n[2], TextString = rest(0) });
                         break;
                     case "MTEXT":
-                        space.AppendEntity(new MText { Location = at(0), TextHeight = n[2], Contents = field(0) });
+                        space.AppendEntity(new MText { Location = at(0), TextHeight = n[2], Contents = rest(0) });
                         break;
                     case "ATTDEF":
-                        space.AppendEntity(new AttributeDefinition { Position = at(0), Height = n[2], Tag = field(0), TextString = field(1) });
+                        space.AppendEntity(new AttributeDefinition { Position = at(0), Height = n[2], Tag = field(0), TextString = rest(1) });
                         break;
                     case "INSERT":
                         lastInsert = new BlockReference(at(0), db.Blocks[field(0)])
@@ -98,7 +101,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         {
                             throw new FormatException($"{path}:{lineNumber}: ATTRIB без INSERT");
                         }
-                        lastInsert.AttributeCollection.AppendAttribute(new AttributeReference { Position = lastInsert.Position, Tag = field(0), TextString = field(1) });
+                        lastInsert.AttributeCollection.AppendAttribute(new AttributeReference { Position = lastInsert.Position, Tag = field(0), TextString = rest(1) });
                         break;
                     case "TABLE":
                         lastTable = new Table { Position = at(0) };
@@ -112,7 +115,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         {
                             throw new FormatException($"{path}:{lineNumber}: CELL без TABLE");
                         }
-                        lastTable.Cells[(int)n[0], (int)n[1]].TextString = field(0);
+                        lastTable.Cells[(int)n[0], (int)n[1]].TextString = rest(0);
                         break;
                     case "LAYOUT":
                         db.CreateLayout(field(0));
