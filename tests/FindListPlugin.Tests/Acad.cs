@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -26,6 +27,10 @@ namespace FindListPlugin.Tests
 
         public static readonly string TempRoot = Path.Combine(Path.GetTempPath(), "FindListPluginTests-" + Guid.NewGuid().ToString("N"));
         public static readonly int LicensePort;
+
+        /// <summary>Папка настроек задаётся до первого обращения к классам плагина, какой бы тест ни шёл первым.</summary>
+        [ModuleInitializer]
+        internal static void Start() => RuntimeHelpers.RunClassConstructor(typeof(Acad).TypeHandle);
 
         static Acad()
         {
@@ -134,5 +139,13 @@ namespace FindListPlugin.Tests
 
         public static List<string> LayoutNames(Database db) =>
             Get<DBDictionary>(db.LayoutDictionaryId).Cast<DBDictionaryEntry>().Select(e => e.Key).ToList();
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>В .NET Framework 4.8 этого атрибута нет; компилятор ищет его по имени.</summary>
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
     }
 }
