@@ -78,6 +78,24 @@ namespace FindListPlugin.Tests
         }
 
         [Fact]
+        public void StampTitle_IsFoundAndReplacedOnlyInTheFramesOwnTable()
+        {
+            var doc = Acad.Open("two-stamps.txt");
+            var frames = Commands.FrameDetectionService.FindAllFrames(doc.Database, doc.Editor, 10).OrderBy(f => f.MinPoint.X).ToList();
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                ObjectId found = Commands.DataExtractionService.FindStampTable(frames[1], doc.Database, tr, doc.Editor, out _, out _, out string title);
+                Assert.Equal(@"{\fArial;Второй}", title);
+                Assert.Equal(7300, ((Table)tr.GetObject(found, OpenMode.ForRead)).Position.X, 6);
+
+                Assert.Equal(1, Commands.DataExtractionService.ReplaceStampTitle(frames[0], doc.Database, tr, doc.Editor, "План"));
+                tr.Commit();
+            }
+            var tables = Acad.ModelSpace<Table>(doc.Database).OrderBy(t => t.Position.X).Select(t => t.Cells[8, 6].TextString);
+            Assert.Equal(new[] { @"{\fArial;План}", @"{\fArial;Второй}" }, tables);
+        }
+
+        [Fact]
         public void Media_ClosestBySizeInName_WithinFiveMillimetres()
         {
             var plotter = Commands.PlotterService;

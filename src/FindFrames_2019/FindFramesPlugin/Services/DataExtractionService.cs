@@ -383,8 +383,11 @@ namespace FindFramesPlugin.Services
                             bool sizeMatches = Math.Abs(w - expectedWidth) < expectedWidth * 0.1 &&
                                               Math.Abs(h - expectedHeight) < expectedHeight * 0.1;
                             bool dimMatches = rows == expectedRows && cols == expectedCols;
+                            // Штамп принадлежит рамке, в которой лежит его левый верхний угол
+                            bool inFrame = table.Position.X >= frame.MinPoint.X && table.Position.X <= frame.MaxPoint.X &&
+                                           table.Position.Y >= frame.MinPoint.Y && table.Position.Y <= frame.MaxPoint.Y;
 
-                            if (sizeMatches && dimMatches)
+                            if (sizeMatches && dimMatches && inFrame)
                             {
                                 ed.WriteMessage($"\n  ✓ Найдена таблица штампа: {rows}x{cols}");
 
@@ -460,8 +463,11 @@ namespace FindFramesPlugin.Services
                             bool sizeMatches = Math.Abs(w - expectedWidth) < expectedWidth * 0.1 &&
                                               Math.Abs(h - expectedHeight) < expectedHeight * 0.1;
                             bool dimMatches = rows == expectedRows && cols == expectedCols;
+                            // Штамп принадлежит рамке, в которой лежит его левый верхний угол
+                            bool inFrame = table.Position.X >= frame.MinPoint.X && table.Position.X <= frame.MaxPoint.X &&
+                                           table.Position.Y >= frame.MinPoint.Y && table.Position.Y <= frame.MaxPoint.Y;
 
-                            if (sizeMatches && dimMatches)
+                            if (sizeMatches && dimMatches && inFrame)
                             {
                                 ed.WriteMessage($"\n  ✓ Найдена таблица штампа!");
 
@@ -512,6 +518,7 @@ namespace FindFramesPlugin.Services
                                         ed.WriteMessage($"\n  [ИТОГ] Автоматическая замена невозможна - используйте ячейку [{titleRowIdx},{titleColIdx}] вручную");
                                     }
                                 }
+                                break;
                             }
                         }
                         catch (System.Exception ex)
