@@ -702,17 +702,17 @@ namespace FindFramesPlugin
                         try
                         {
                             // --- Транзакция 1: поиск и создание таблиц ---
-                            using (var tx0 = db.TransactionManager.StartTransaction())
+                            using (var tx = db.TransactionManager.StartTransaction())
                             {
-                                var bt0 = (BlockTable)tx0.GetObject(db.BlockTableId, OpenMode.ForRead);
-                                var ms0 = (BlockTableRecord)tx0.GetObject(bt0[BlockTableRecord.ModelSpace], OpenMode.ForRead);
+                                var bt = (BlockTable)tx.GetObject(db.BlockTableId, OpenMode.ForRead);
+                                var modelSpace = (BlockTableRecord)tx.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
 
                                 // ========== ПОИСК СОЗДАННЫХ ТАБЛИЦ (НАДЕЖНЫЙ МЕТОД) ==========
                                 var createdStampIds = new System.Collections.Generic.List<ObjectId>();
 
-                                foreach (ObjectId id in ms0)
+                                foreach (ObjectId id in modelSpace)
                                 {
-                                    var entity = tx0.GetObject(id, OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.Entity;
+                                    var entity = tx.GetObject(id, OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.Entity;
 
                                     if (entity is Table table)
                                     {
@@ -738,7 +738,7 @@ namespace FindFramesPlugin
                                 {
                                     try
                                     {
-                                        var tbl = tx0.GetObject(stampId, OpenMode.ForRead) as Table;
+                                        var tbl = tx.GetObject(stampId, OpenMode.ForRead) as Table;
                                         var stampPos = ((BlockReference)tbl).Position;
 
                                         for (int i = 0; i < remainingFrames.Count; i++)
@@ -776,7 +776,7 @@ namespace FindFramesPlugin
                                         var frame = remainingFrames[i];
                                         ed.WriteMessage($"\n  Создание штампа для рамки #{i + 1}: {frame.FormatName}, Scale={frame.Scale}");
                                         
-                                        var newTableId = StampTableService.CreateGostStampTable(db, tx0, frame, stampParams.SelectedFont, stampParams, ed);
+                                        var newTableId = StampTableService.CreateGostStampTable(db, tx, frame, stampParams.SelectedFont, stampParams, ed);
                                         
                                         if (newTableId != ObjectId.Null)
                                         {
@@ -803,12 +803,12 @@ namespace FindFramesPlugin
 
                                 // ========== DEFINITIVE COMMIT FOR TABLE CREATION ==========
                                 ed.WriteMessage($"\n\n=== КОММИТ ТРАНЗАКЦИИ СОЗДАНИЯ ТАБЛИЦ ===");
-                                tx0.Commit();
+                                tx.Commit();
                             }
 
                             // ========== НОВАЯ ТРАНЗАКЦИЯ ДЛЯ ЗАПОЛНЕНИЯ ДАННЫХ ==========
                             ed.WriteMessage($"\n\n=== НОВАЯ ТРАНЗАКЦИЯ ДЛЯ ЗАПОЛНЕНИЯ ДАННЫХ ===");
-                            using (var tx2 = db.TransactionManager.StartTransaction())
+                            using (var tx = db.TransactionManager.StartTransaction())
                             {
                                 // ========== ШАГ 3: ЗАПОЛНЕНИЕ ШТАМПОВ ==========
                                 // Упрощенный FIFO: сортируем таблицы по frameIndex только для логического порядка нумерации
@@ -829,7 +829,7 @@ namespace FindFramesPlugin
 
                                     try
                                     {
-                                        var table = tx2.GetObject(tableId, OpenMode.ForWrite) as Table;
+                                        var table = tx.GetObject(tableId, OpenMode.ForWrite) as Table;
                                         var tablePos = ((BlockReference)table).Position;
 
                                         // ========== ДИАГНОСТИКА: ЛОГИРОВАНИЕ НАСТРОЕК СУЩЕСТВУЮЩЕЙ ТАБЛИЦЫ ==========
@@ -1142,7 +1142,7 @@ namespace FindFramesPlugin
                                 }
 
                                 // ========== КОММИТ ПОСЛЕ ЗАПОЛНЕНИЯ ВСЕХ ТАБЛИЦ ==========
-                                tx2.Commit();
+                                tx.Commit();
                             }
                             // ==================================================================
                         }

@@ -23,12 +23,12 @@ namespace FindFramesPlugin.Services
 
                 foreach (var format in Constants.FormatConstants.StandardFormats)
                 {
-                    double width1 = format.Value.X * stampScale;
-                    double height1 = format.Value.Y * stampScale;
-                    double tolerance = width1 * 0.05;
+                    double expectedWidth = format.Value.X * stampScale;
+                    double expectedHeight = format.Value.Y * stampScale;
+                    double tolerance = expectedWidth * 0.05;
 
-                    if ((Math.Abs(width - width1) < tolerance && Math.Abs(height - height1) < tolerance) ||
-                        (Math.Abs(width - height1) < tolerance && Math.Abs(height - width1) < tolerance))
+                    if ((Math.Abs(width - expectedWidth) < tolerance && Math.Abs(height - expectedHeight) < tolerance) ||
+                        (Math.Abs(width - expectedHeight) < tolerance && Math.Abs(height - expectedWidth) < tolerance))
                     {
                         formatName = format.Key;
                         break;

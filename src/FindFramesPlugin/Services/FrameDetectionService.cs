@@ -84,7 +84,7 @@ namespace FindFramesPlugin.Services
                         }
                     }
                     // Блоки с 3+ атрибутами рамки — это блоки с основной надписью
-                    bool hasRamkaAttributes = attrCount >= 3;
+                    bool hasFrameAttributes = attrCount >= 3;
 
                     // КРИТЕРИЙ 3: Блок содержит ключевые текстовые элементы штампа
                     bool hasStampText = false;
@@ -110,14 +110,14 @@ namespace FindFramesPlugin.Services
                     bool hasStandardSize = CheckBlockHasStandardSize(btr, tr, selectedScale, ed);
 
                     // Блок должен иметь нужное количество совпадений
-                    int matchCount = (nameMatches ? 1 : 0) + (hasRamkaAttributes ? 1 : 0) + 
+                    int matchCount = (nameMatches ? 1 : 0) + (hasFrameAttributes ? 1 : 0) + 
                                      (hasStampText ? 1 : 0) + (hasStandardSize ? 1 : 0);
                     if (matchCount >= 2)
                     {
                         foundFrameBlocks.Add(blockName);
                         var matches = new List<string>();
                         if (nameMatches) matches.Add("имя блока");
-                        if (hasRamkaAttributes) matches.Add($"атрибуты ({attrCount} шт.)");
+                        if (hasFrameAttributes) matches.Add($"атрибуты ({attrCount} шт.)");
                         if (hasStampText) matches.Add("текст штампа");
                         if (hasStandardSize) matches.Add("размер по ГОСТ");
                         ed.WriteMessage($"\n  ✓ Блок рамки: {blockName}");
@@ -1008,10 +1008,10 @@ namespace FindFramesPlugin.Services
                     if (overlapHeight < tolerance)
                         continue;
                     
-                    bool samenMaxY = Math.Abs(verticalLines[i].maxY - verticalLines[j].maxY) < minLineTolerance;
-                    bool samenMinY = Math.Abs(verticalLines[i].minY - verticalLines[j].minY) < minLineTolerance;
+                    bool sameMaxY = Math.Abs(verticalLines[i].maxY - verticalLines[j].maxY) < minLineTolerance;
+                    bool sameMinY = Math.Abs(verticalLines[i].minY - verticalLines[j].minY) < minLineTolerance;
                     
-                    if (samenMaxY && samenMinY)
+                    if (sameMaxY && sameMinY)
                     {
                         double xLeft = Math.Min(verticalLines[i].x, verticalLines[j].x);
                         double xRight = Math.Max(verticalLines[i].x, verticalLines[j].x);

@@ -203,11 +203,11 @@ namespace FindFramesPlugin.Services
             return minDiff <= tolerance ? result : null;
         }
         
-        public string GetBestMediaName(PlotSettings layout, string formatName, PlotSettingsValidator psv)
+        public string GetBestMediaName(PlotSettings plotSettings, string formatName, PlotSettingsValidator psv)
         {
             try
             {
-                var availableMedia = psv.GetCanonicalMediaNameList(layout)
+                var availableMedia = psv.GetCanonicalMediaNameList(plotSettings)
                     .Cast<string>().ToList();
                 
                 // Для пользовательских форматов (WxH) — ищем совпадение по размеру
@@ -215,7 +215,7 @@ namespace FindFramesPlugin.Services
                 {
                     if (Constants.FormatConstants.StandardFormats.TryGetValue(formatName, out Point2d targetSize))
                     {
-                        string plotter = layout.PlotConfigurationName;
+                        string plotter = plotSettings.PlotConfigurationName;
                         if (!string.IsNullOrEmpty(plotter))
                         {
                             string mediaBySize = FindMediaByActualSize(plotter, targetSize.X, targetSize.Y);
@@ -224,13 +224,13 @@ namespace FindFramesPlugin.Services
                         }
                         
                         // Ищем среди пользовательских бумаг
-                        var availableMedia2 = availableMedia.Where(m => 
+                        var userDefinedMedia = availableMedia.Where(m => 
                             m.IndexOf("UserDefinedMetric", StringComparison.OrdinalIgnoreCase) >= 0 ||
                             m.IndexOf("UserDefined", StringComparison.OrdinalIgnoreCase) >= 0 ||
                             m.IndexOf("Custom", StringComparison.OrdinalIgnoreCase) >= 0
                         ).ToList();
                         
-                        string closestMedia = FindClosestMediaSize(availableMedia2, targetSize.X, targetSize.Y);
+                        string closestMedia = FindClosestMediaSize(userDefinedMedia, targetSize.X, targetSize.Y);
                         if (!string.IsNullOrEmpty(closestMedia))
                             return closestMedia;
                     }
@@ -281,7 +281,7 @@ namespace FindFramesPlugin.Services
                 Point2d standardSize;
                 if (Constants.FormatConstants.StandardFormats.TryGetValue(formatName, out standardSize))
                 {
-                    string plotterName = layout.PlotConfigurationName;
+                    string plotterName = plotSettings.PlotConfigurationName;
                     if (!string.IsNullOrEmpty(plotterName))
                     {
                         string actualSizeMedia = FindMediaByActualSize(plotterName, standardSize.X, standardSize.Y);

@@ -100,8 +100,8 @@ namespace FindListPlugin.UI
             this.Controls.Add(new Label { Text = "мм", Location = new Point(leftMargin + labelWidth + 415, yPos + 3), Width = 30 });
             yPos += rowHeight;
 
-            Label lblShifr = new Label { Text = "Шифр проекта:", Location = new Point(leftMargin, yPos + 3), Width = labelWidth };
-            this.Controls.Add(lblShifr);
+            Label lblProjectCode = new Label { Text = "Шифр проекта:", Location = new Point(leftMargin, yPos + 3), Width = labelWidth };
+            this.Controls.Add(lblProjectCode);
             txtProjectCode = new TextBox { Location = new Point(leftMargin + labelWidth + 10, yPos), Width = 330 };
             this.Controls.Add(txtProjectCode);
             numProjectCodeHeight = new NumericUpDown { Location = new Point(leftMargin + labelWidth + 350, yPos), Width = 60, Minimum = 0.5M, Maximum = 10.0M, DecimalPlaces = 1, Increment = 0.1M, Value = 2.5M };
@@ -118,8 +118,8 @@ namespace FindListPlugin.UI
             this.Controls.Add(new Label { Text = "мм", Location = new Point(leftMargin + labelWidth + 415, yPos + 3), Width = 30 });
             yPos += rowHeight;
 
-            Label lblKomplekt = new Label { Text = "Комплект:", Location = new Point(leftMargin, yPos + 3), Width = labelWidth };
-            this.Controls.Add(lblKomplekt);
+            Label lblKit = new Label { Text = "Комплект:", Location = new Point(leftMargin, yPos + 3), Width = labelWidth };
+            this.Controls.Add(lblKit);
             txtKit = new TextBox { Location = new Point(leftMargin + labelWidth + 10, yPos), Width = 330 };
             this.Controls.Add(txtKit);
             numKitHeight = new NumericUpDown { Location = new Point(leftMargin + labelWidth + 350, yPos), Width = 60, Minimum = 0.5M, Maximum = 10.0M, DecimalPlaces = 1, Increment = 0.1M, Value = 2.5M };
