@@ -449,8 +449,7 @@ namespace FindFramesPlugin
 
             // Confirmation
             var msg = $"Определён масштаб {scaleStr}.\n\nИспользовать масштаб {scaleStr} для поиска рамок?";
-            const string fc = "Масштаб определён";
-            var res = MessageBox.Show(msg, fc, MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk);
+            var res = MessageBox.Show(msg, "Масштаб определён", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk);
             if (res == DialogResult.No) return 0;
 
             return bestScale;
@@ -576,7 +575,7 @@ namespace FindFramesPlugin
         /// Обрабатывает одну рамку из пакетной обработки FindAndCreateLayouts.
         /// Читает FrameInfo из _batchFrames[_batchIndex], выполняет CreateLayoutForFrame и инкрементирует _batchIndex.
         /// </summary>
-        private static void ProcessOneBatchFrame(Autodesk.AutoCAD.DatabaseServices.Database db, Autodesk.AutoCAD.EditorInput.Editor ed)
+        private static void ProcessOneBatchFrame(Database db, Editor ed)
         {
             if (_batchFrames == null || _batchIndex >= _batchFrames.Count) return;
             
@@ -632,11 +631,11 @@ namespace FindFramesPlugin
         {
             if (_batchFrames == null || _batchIndex >= _batchFrames.Count)
             {
-                Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?
+                Application.DocumentManager.MdiActiveDocument?
                     .SendStringToExecute("FFFINALIZE\n", true, false, false);
                 return;
             }
-            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            var doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             var db = doc.Database;
             var ed = doc.Editor;
@@ -676,7 +675,7 @@ namespace FindFramesPlugin
         {
             if (_batchFrames == null) return;
 
-            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            var doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             var db = doc.Database;
             var ed = doc.Editor;
@@ -696,7 +695,7 @@ namespace FindFramesPlugin
                     // Автозаполнение штампов GOST (только если создали листы и включено в настройках)
                     if (!IsCancellationRequested && totalCreated > 0 && CurrentConfig.EditStamp)
                     {
-                        var tableByFrameMap = new System.Collections.Generic.Dictionary<ObjectId, int>();
+                        var tableByFrameMap = new Dictionary<ObjectId, int>();
                         int stampCreatedCount = 0;
 
                         try
@@ -707,12 +706,12 @@ namespace FindFramesPlugin
                                 var bt = (BlockTable)tx.GetObject(db.BlockTableId, OpenMode.ForRead);
                                 var modelSpace = (BlockTableRecord)tx.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
 
-                                // ========== ПОИСК СОЗДАННЫХ ТАБЛИЦ (НАДЕЖНЫЙ МЕТОД) ==========
-                                var createdStampIds = new System.Collections.Generic.List<ObjectId>();
+                                // ========== ПОИСК СОЗДАННЫХ ТАБЛИЦ ==========
+                                var createdStampIds = new List<ObjectId>();
 
                                 foreach (ObjectId id in modelSpace)
                                 {
-                                    var entity = tx.GetObject(id, OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.Entity;
+                                    var entity = tx.GetObject(id, OpenMode.ForRead) as Entity;
 
                                     if (entity is Table table)
                                     {
@@ -732,14 +731,14 @@ namespace FindFramesPlugin
                                     }
                                 }
 
-                                var uniqueStampIds = new System.Collections.Generic.HashSet<ObjectId>(createdStampIds);
+                                var uniqueStampIds = new HashSet<ObjectId>(createdStampIds);
 
                                 foreach (var stampId in uniqueStampIds)
                                 {
                                     try
                                     {
                                         var tbl = tx.GetObject(stampId, OpenMode.ForRead) as Table;
-                                        var stampPos = ((BlockReference)tbl).Position;
+                                        var stampPos = tbl.Position;
 
                                         for (int i = 0; i < remainingFrames.Count; i++)
                                         {
@@ -764,7 +763,7 @@ namespace FindFramesPlugin
                                 }
 
                                 // ========== РЕЖИМ ДОБАВЛЕНИЯ ИЛИ РЕДАКТИРОВАНИЯ ==========
-                                if (stampParams.Mode == FindFramesPlugin.Models.StampMode.Add)
+                                if (stampParams.Mode == StampMode.Add)
                                 {
                                     // РЕЖИМ "ДОБАВИТЬ НОВЫЕ ШТАМПЫ" - создаем новые таблицы для всех рамок
                                     ed.WriteMessage($"\n\n  === РЕЖИМ: ДОБАВЛЕНИЕ НОВЫХ ШТАМПОВ ===");
@@ -801,7 +800,7 @@ namespace FindFramesPlugin
                                     }
                                 }
 
-                                // ========== DEFINITIVE COMMIT FOR TABLE CREATION ==========
+                                // ========== КОММИТ ТРАНЗАКЦИИ СОЗДАНИЯ ТАБЛИЦ ==========
                                 ed.WriteMessage($"\n\n=== КОММИТ ТРАНЗАКЦИИ СОЗДАНИЯ ТАБЛИЦ ===");
                                 tx.Commit();
                             }
@@ -810,7 +809,7 @@ namespace FindFramesPlugin
                             ed.WriteMessage($"\n\n=== НОВАЯ ТРАНЗАКЦИЯ ДЛЯ ЗАПОЛНЕНИЯ ДАННЫХ ===");
                             using (var tx = db.TransactionManager.StartTransaction())
                             {
-                                // ========== ШАГ 3: ЗАПОЛНЕНИЕ ШТАМПОВ ==========
+                                // ========== ЗАПОЛНЕНИЕ ШТАМПОВ ==========
                                 // Упрощенный FIFO: сортируем таблицы по frameIndex только для логического порядка нумерации
                                 // НЕ сопоставляем геометрически - просто последовательно применяем шаблон
                                 var sortedTableByFrameMap = tableByFrameMap.OrderBy(kvp => kvp.Value).ToList();
@@ -830,7 +829,6 @@ namespace FindFramesPlugin
                                     try
                                     {
                                         var table = tx.GetObject(tableId, OpenMode.ForWrite) as Table;
-                                        var tablePos = ((BlockReference)table).Position;
 
                                         // ========== ДИАГНОСТИКА: ЛОГИРОВАНИЕ НАСТРОЕК СУЩЕСТВУЮЩЕЙ ТАБЛИЦЫ ==========
                                         if (tableIdx == 0) // Логируем только для первой таблицы
@@ -930,7 +928,7 @@ namespace FindFramesPlugin
                                                     // Устанавливаем ContentLayout = Flow для ВСЕХ ячеек
                                                     try
                                                     {
-                                                        table.Cells[r, c].ContentLayout = Autodesk.AutoCAD.DatabaseServices.CellContentLayout.Flow;
+                                                        table.Cells[r, c].ContentLayout = CellContentLayout.Flow;
                                                     }
                                                     catch { }
 
@@ -957,14 +955,10 @@ namespace FindFramesPlugin
 
                                         // Вычисляем позицию таблицы: X сохраняется,
                                         // Y - 5mm margin от НИЗА рамки + высота таблицы
-                                        var newTablePos = table.Position;
-
                                         double margin = 5.0 * frameInfo.Scale;
 
                                         double correctedY = frameInfo.MinPoint.Y + margin + fixedTableHeight;
-                                        newTablePos = new Point3d(newTablePos.X, correctedY, 0);
-
-                                        table.Position = newTablePos;
+                                        table.Position = new Point3d(table.Position.X, correctedY, 0);
                                         ed.WriteMessage($"\n  Подготовка завершена: margins={stampRowMargins:F2}, уменьшено ячеек={reducedCount}, ContentLayout=Flow установлен, все строки зафиксированы на {fixedRowHeight:F2}");
                                         // =========================================================
 

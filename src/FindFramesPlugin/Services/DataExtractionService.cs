@@ -17,14 +17,12 @@ namespace FindFramesPlugin.Services
                 double width = extents.MaxPoint.X - extents.MinPoint.X;
                 double height = extents.MaxPoint.Y - extents.MinPoint.Y;
 
-                double scale = selectedScale;
                 string formatName = "Unknown";
-                double stampScale = selectedScale;
 
                 foreach (var format in Constants.FormatConstants.StandardFormats)
                 {
-                    double expectedWidth = format.Value.X * stampScale;
-                    double expectedHeight = format.Value.Y * stampScale;
+                    double expectedWidth = format.Value.X * selectedScale;
+                    double expectedHeight = format.Value.Y * selectedScale;
                     double tolerance = expectedWidth * 0.05;
 
                     if ((Math.Abs(width - expectedWidth) < tolerance && Math.Abs(height - expectedHeight) < tolerance) ||
@@ -46,7 +44,7 @@ namespace FindFramesPlugin.Services
                     MaxPoint = extents.MaxPoint,
                     Width = width,
                     Height = height,
-                    Scale = scale,
+                    Scale = selectedScale,
                     BlockName = blockDef?.Name ?? "Unknown",
                     InsertPoint = blockRef.Position,
                     IsLandscape = isLandscape
@@ -91,7 +89,7 @@ namespace FindFramesPlugin.Services
 
             try
             {
-                Database db = Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.WorkingDatabase;
+                Database db = HostApplicationServices.WorkingDatabase;
                 BlockTableRecord modelSpace = tr.GetObject(
                     SymbolUtilityServices.GetBlockModelSpaceId(db),
                     OpenMode.ForRead) as BlockTableRecord;
@@ -115,9 +113,8 @@ namespace FindFramesPlugin.Services
                     Entity ent = tr.GetObject(objId, OpenMode.ForRead) as Entity;
                     if (ent == null) continue;
 
-                    if (ent is Table)
+                    if (ent is Table table)
                     {
-                        Table table = ent as Table;
                         Point3d pos = table.Position;
 
                         if (pos.X >= stampMin.X && pos.X <= stampMax.X &&
@@ -152,7 +149,7 @@ namespace FindFramesPlugin.Services
 
                 if (frame.ObjectId != ObjectId.Null)
                 {
-                    BlockReference blockRef = tr.GetObject(frame.ObjectId, OpenMode.ForRead) as Entity as BlockReference;
+                    BlockReference blockRef = tr.GetObject(frame.ObjectId, OpenMode.ForRead) as BlockReference;
                     if (blockRef != null)
                     {
                         BlockTableRecord blockDef = tr.GetObject(blockRef.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
@@ -162,9 +159,8 @@ namespace FindFramesPlugin.Services
                             Entity ent = tr.GetObject(objId, OpenMode.ForRead) as Entity;
                             if (ent == null) continue;
 
-                            if (ent is Table)
+                            if (ent is Table table)
                             {
-                                Table table = ent as Table;
                                 result.Add($"=== Таблица в блоке '{blockDef.Name}' ===");
 
                                 for (int row = 0; row < table.Rows.Count; row++)
@@ -249,7 +245,7 @@ namespace FindFramesPlugin.Services
 
                 foreach (ObjectId objId in btr)
                 {
-                    Table table = tr.GetObject(objId, OpenMode.ForRead) as Entity as Table;
+                    Table table = tr.GetObject(objId, OpenMode.ForRead) as Table;
 
                     if (table != null)
                     {
@@ -369,7 +365,7 @@ namespace FindFramesPlugin.Services
 
                 foreach (ObjectId objId in btr)
                 {
-                    Table table = tr.GetObject(objId, OpenMode.ForRead) as Entity as Table;
+                    Table table = tr.GetObject(objId, OpenMode.ForRead) as Table;
 
                     if (table != null)
                     {
@@ -435,7 +431,7 @@ namespace FindFramesPlugin.Services
 
                 foreach (ObjectId objId in btr)
                 {
-                    Table table = tr.GetObject(objId, OpenMode.ForRead) as Entity as Table;
+                    Table table = tr.GetObject(objId, OpenMode.ForRead) as Table;
 
                     if (table != null)
                     {
@@ -491,7 +487,7 @@ namespace FindFramesPlugin.Services
                                 try
                                 {
                                     ed.WriteMessage($"\n  [ТЕСТ] Попытка записи способом 1 (ForWrite)...");
-                                    Table tableForWrite = tr.GetObject(objId, OpenMode.ForWrite) as Entity as Table;
+                                    Table tableForWrite = tr.GetObject(objId, OpenMode.ForWrite) as Table;
                                     ed.WriteMessage($"\n  [ТЕСТ] Таблица открыта для записи");
 
                                     tableForWrite.Cells[titleRowIdx, titleColIdx].TextString = preservedText;
@@ -506,8 +502,7 @@ namespace FindFramesPlugin.Services
                                     try
                                     {
                                         ed.WriteMessage($"\n  [ТЕСТ] Попытка записи способом 2 (SetTextString)...");
-                                        Entity entitySingle = tr.GetObject(objId, OpenMode.ForWrite) as Entity;
-                                        Table tableForWrite = entitySingle as Table;
+                                        Table tableForWrite = tr.GetObject(objId, OpenMode.ForWrite) as Table;
                                         tableForWrite.SetTextString(titleRowIdx, titleColIdx, preservedText);
                                         ed.WriteMessage($"\n  ✓ Заголовок заменен через SetTextString!");
                                         replaced++;

@@ -415,8 +415,7 @@ namespace FindFramesPlugin.Services
         {
             if (string.IsNullOrEmpty(contents)) return contents;
             // Удаляем любые \F/\f...; коды (\H, \W, \C и другие остаются)
-            string cleaned = Regex.Replace(contents, @"\\[fF][^;]*;", "");
-            return cleaned;
+            return Regex.Replace(contents, @"\\[fF][^;]*;", "");
         }
     }
 }

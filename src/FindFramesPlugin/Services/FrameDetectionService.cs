@@ -385,8 +385,7 @@ namespace FindFramesPlugin.Services
                         if (!isDuplicate)
                         {
                             bool isFrameByName = foundFrameBlocks.Contains(btrName);
-                            string detectionMethod = isFrameByName ? "по блоку" : "по размерам";
-                            frame.DetectionMethod = detectionMethod;
+                            frame.DetectionMethod = isFrameByName ? "по блоку" : "по размерам";
                             
                             allFrames.Add(frame);
                             ed.WriteMessage($"\n  ✓ Найдена рамка [{frame.FormatName}] {frame.BlockName}");
@@ -544,12 +543,10 @@ namespace FindFramesPlugin.Services
                 }
                 
                 // Проверяем соответствие одному из стандартных форматов
-                double standardScale = selectedScale;
-                
                 foreach (var kvp in FormatConstants.StandardFormats)
                 {
-                    double expectedWidth = kvp.Value.X * standardScale;
-                    double expectedHeight = kvp.Value.Y * standardScale;
+                    double expectedWidth = kvp.Value.X * selectedScale;
+                    double expectedHeight = kvp.Value.Y * selectedScale;
                     double tolerance = expectedWidth * 0.05;
                     
                     // Проверяем оба варианта ориентации
@@ -584,12 +581,10 @@ namespace FindFramesPlugin.Services
                     return false;
                 
                 // Проверяем соответствие стандартному формату (с учетом масштаба)
-                double standardScale = selectedScale;
-                
                 foreach (var kvp in FormatConstants.StandardFormats)
                 {
-                    double expectedWidth = kvp.Value.X * standardScale;
-                    double expectedHeight = kvp.Value.Y * standardScale;
+                    double expectedWidth = kvp.Value.X * selectedScale;
+                    double expectedHeight = kvp.Value.Y * selectedScale;
                     double tolerance = expectedWidth * 0.05;
                     
                     // Проверяем оба варианта ориентации
@@ -616,7 +611,6 @@ namespace FindFramesPlugin.Services
         private List<FrameInfo> FindFramesByGeometry(BlockTableRecord modelSpace, Transaction tr, Editor ed, double selectedScale, Extents3d? searchRegion = null)
         {
             var frames = new List<FrameInfo>();
-            double scale = selectedScale;
             int entityTotal = 0;
             int entityMText = 0;
             int entityInvalid = 0;
@@ -681,7 +675,7 @@ namespace FindFramesPlugin.Services
                 double height = extents.Value.MaxPoint.Y - extents.Value.MinPoint.Y;
 
                 // Проверяем минимальный размер (210мм у A4)
-                double minSize = 210.0 * scale;
+                double minSize = 210.0 * selectedScale;
                 if (width < minSize && height < minSize)
                 {
                     entityTooSmall++;
@@ -693,8 +687,8 @@ namespace FindFramesPlugin.Services
                 // Проверяем соответствие стандартным форматам с учетом масштаба
                 foreach (var format in FormatConstants.StandardFormats)
                 {
-                    double expectedWidth = format.Value.X * scale;
-                    double expectedHeight = format.Value.Y * scale;
+                    double expectedWidth = format.Value.X * selectedScale;
+                    double expectedHeight = format.Value.Y * selectedScale;
                     double tolerance = expectedWidth * 0.03; // 3% допуск
 
                     bool matchesPortrait = Math.Abs(width - expectedWidth) < tolerance && 
@@ -712,7 +706,7 @@ namespace FindFramesPlugin.Services
                             MaxPoint = extents.Value.MaxPoint,
                             Width = width,
                             Height = height,
-                            Scale = scale,
+                            Scale = selectedScale,
                             BlockName = ent.GetType().Name,
                             IsLandscape = width > height,
                             DetectionMethod = "геометрия (резервный поиск)"

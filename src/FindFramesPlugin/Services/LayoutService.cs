@@ -91,8 +91,8 @@ namespace FindFramesPlugin.Services
                     var btr = trans.GetObject(layout.BlockTableRecordId, OpenMode.ForWrite) as BlockTableRecord;
 
                     double scale = frame.Scale > 0 ? frame.Scale : 1.0;
-                    double viewportWidth = (double)frame.Width / scale;
-                    double viewportHeight = (double)frame.Height / scale;
+                    double viewportWidth = frame.Width / scale;
+                    double viewportHeight = frame.Height / scale;
 
                     ed.WriteMessage($"\n  Размер viewport: {viewportWidth:F0} x {viewportHeight:F0} мм");
 
