@@ -603,7 +603,7 @@ namespace FindFramesPlugin.RibbonUI
 
             try
             {
-                System.IO.File.AppendAllText(logFile,
+                File.AppendAllText(logFile,
                     $"{DateTime.Now:HH:mm:ss} - InitializePlotterComboBoxes: Starting...\n");
 
                 // КРИТИЧНО: Проверяем что DocumentManager доступен
@@ -611,19 +611,19 @@ namespace FindFramesPlugin.RibbonUI
                 try
                 {
                     docManager = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager;
-                    System.IO.File.AppendAllText(logFile,
+                    File.AppendAllText(logFile,
                         $"{DateTime.Now:HH:mm:ss} - DocumentManager: {(docManager != null ? "OK" : "NULL")}\n");
                 }
                 catch (Exception dmEx)
                 {
-                    System.IO.File.AppendAllText(logFile,
+                    File.AppendAllText(logFile,
                         $"{DateTime.Now:HH:mm:ss} - ERROR getting DocumentManager: {dmEx.Message}\n");
                     return;
                 }
 
                 if (docManager == null)
                 {
-                    System.IO.File.AppendAllText(logFile,
+                    File.AppendAllText(logFile,
                         $"{DateTime.Now:HH:mm:ss} - DocumentManager is null\n");
                     return;
                 }
@@ -633,37 +633,37 @@ namespace FindFramesPlugin.RibbonUI
                 try
                 {
                     doc = docManager.MdiActiveDocument;
-                    System.IO.File.AppendAllText(logFile,
+                    File.AppendAllText(logFile,
                         $"{DateTime.Now:HH:mm:ss} - Got document reference: {(doc != null ? "OK" : "NULL")}\n");
                 }
                 catch (Exception docEx)
                 {
-                    System.IO.File.AppendAllText(logFile,
+                    File.AppendAllText(logFile,
                         $"{DateTime.Now:HH:mm:ss} - ERROR getting document: {docEx.Message}\n");
                     return;
                 }
 
                 if (doc == null)
                 {
-                    System.IO.File.AppendAllText(logFile,
+                    File.AppendAllText(logFile,
                         $"{DateTime.Now:HH:mm:ss} - No active document, skipping initialization\n");
                     return;
                 }
 
-                System.IO.File.AppendAllText(logFile,
+                File.AppendAllText(logFile,
                     $"{DateTime.Now:HH:mm:ss} - Active document OK, getting plotters...\n");
 
                 var plotters = _plotterService.GetAvailablePlotters();
 
-                System.IO.File.AppendAllText(logFile,
+                File.AppendAllText(logFile,
                     $"{DateTime.Now:HH:mm:ss} - Got {plotters.Count} plotters\n");
 
                 // Принтеры
-                System.IO.File.AppendAllText(logFile,
+                File.AppendAllText(logFile,
                     $"{DateTime.Now:HH:mm:ss} - Clearing plotter combo items...\n");
                 _plotterComboBox.Items.Clear();
 
-                System.IO.File.AppendAllText(logFile,
+                File.AppendAllText(logFile,
                     $"{DateTime.Now:HH:mm:ss} - Adding plotter items...\n");
                 foreach (var plotter in plotters)
                 {
@@ -676,7 +676,7 @@ namespace FindFramesPlugin.RibbonUI
                 }
 
                 // Выбираем PDF принтер, если найден
-                System.IO.File.AppendAllText(logFile,
+                File.AppendAllText(logFile,
                     $"{DateTime.Now:HH:mm:ss} - Setting default plotter...\n");
                 var bestPdf = _plotterService.FindBestPdfPlotter(plotters);
                 var pdfIndex = plotters.FindIndex(p => string.Equals(p, bestPdf, StringComparison.OrdinalIgnoreCase));
@@ -687,18 +687,18 @@ namespace FindFramesPlugin.RibbonUI
                 }
 
                 // Стили
-                System.IO.File.AppendAllText(logFile,
+                File.AppendAllText(logFile,
                     $"{DateTime.Now:HH:mm:ss} - Getting styles...\n");
                 var styles = _plotterService.GetAvailableStyleSheets();
 
-                System.IO.File.AppendAllText(logFile,
+                File.AppendAllText(logFile,
                     $"{DateTime.Now:HH:mm:ss} - Got {styles.Count} styles\n");
 
-                System.IO.File.AppendAllText(logFile,
+                File.AppendAllText(logFile,
                     $"{DateTime.Now:HH:mm:ss} - Clearing style combo items...\n");
                 _styleComboBox.Items.Clear();
 
-                System.IO.File.AppendAllText(logFile,
+                File.AppendAllText(logFile,
                     $"{DateTime.Now:HH:mm:ss} - Adding style items...\n");
                 foreach (var style in styles)
                 {
@@ -711,7 +711,7 @@ namespace FindFramesPlugin.RibbonUI
                 }
 
                 // Выбираем стиль с "monochrome", если найден
-                System.IO.File.AppendAllText(logFile,
+                File.AppendAllText(logFile,
                     $"{DateTime.Now:HH:mm:ss} - Setting default style...\n");
                 var monochromeIndex = styles.FindIndex(s => s.IndexOf("monochrome", StringComparison.OrdinalIgnoreCase) >= 0);
                 if (monochromeIndex >= 0)
@@ -723,12 +723,12 @@ namespace FindFramesPlugin.RibbonUI
                 // Отмечаем что комбобоксы инициализированы
                 _plotterComboInitialized = true;
 
-                System.IO.File.AppendAllText(logFile,
+                File.AppendAllText(logFile,
                     $"{DateTime.Now:HH:mm:ss} - InitializePlotterComboBoxes: Completed successfully\n");
             }
             catch (Exception ex)
             {
-                System.IO.File.AppendAllText(logFile,
+                File.AppendAllText(logFile,
                     $"{DateTime.Now:HH:mm:ss} - ERROR in InitializePlotterComboBoxes: {ex.Message}\n{ex.StackTrace}\n");
             }
         }
