@@ -127,7 +127,7 @@ namespace FindFramesPlugin
                     File.AppendAllText(logPath, $"{DateTime.Now:HH:mm:ss} - Ribbon UI not ready, will create on DocumentActivated\n");
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 File.AppendAllText(logPath, $"{DateTime.Now:HH:mm:ss} - ERROR in Initialize: {ex.Message}\n{ex.StackTrace}\n");
             }
@@ -680,7 +680,7 @@ namespace FindFramesPlugin
             var db = doc.Database;
             var ed = doc.Editor;
 
-            var remainingFrames = _batchFrames;
+            var batchFrames = _batchFrames;
             int totalCreated = _batchCreatedCount;
             var stampParams = CurrentConfig.StampParams;
 
@@ -695,7 +695,7 @@ namespace FindFramesPlugin
                     // Автозаполнение штампов GOST (только если создали листы и включено в настройках)
                     if (!IsCancellationRequested && totalCreated > 0 && CurrentConfig.EditStamp)
                     {
-                        var tableByFrameMap = new Dictionary<ObjectId, int>();
+                        var frameIndexByTable = new Dictionary<ObjectId, int>();
                         int stampCreatedCount = 0;
 
                         try
@@ -740,19 +740,19 @@ namespace FindFramesPlugin
                                         var tbl = tx.GetObject(stampId, OpenMode.ForRead) as Table;
                                         var stampPos = tbl.Position;
 
-                                        for (int i = 0; i < remainingFrames.Count; i++)
+                                        for (int i = 0; i < batchFrames.Count; i++)
                                         {
-                                            var frame = remainingFrames[i];
-                                            double markerW = 185 * frame.Scale;
-                                            double markerH = 55 * frame.Scale;
+                                            var frame = batchFrames[i];
+                                            double stampWidth = 185 * frame.Scale;
+                                            double stampHeight = 55 * frame.Scale;
                                             double margin = 100 * frame.Scale;
-                                            Point3d innerMin = new Point3d(frame.MaxPoint.X - markerW - margin, frame.MinPoint.Y - margin, 0);
-                                            Point3d innerMax = new Point3d(frame.MaxPoint.X + margin, frame.MinPoint.Y + markerH + margin, 0);
+                                            Point3d innerMin = new Point3d(frame.MaxPoint.X - stampWidth - margin, frame.MinPoint.Y - margin, 0);
+                                            Point3d innerMax = new Point3d(frame.MaxPoint.X + margin, frame.MinPoint.Y + stampHeight + margin, 0);
 
                                             if (stampPos.X >= innerMin.X && stampPos.X <= innerMax.X &&
                                                 stampPos.Y >= innerMin.Y && stampPos.Y <= innerMax.Y)
                                             {
-                                                tableByFrameMap[stampId] = i;
+                                                frameIndexByTable[stampId] = i;
                                                 break;
                                             }
                                         }
@@ -767,19 +767,19 @@ namespace FindFramesPlugin
                                 {
                                     // РЕЖИМ "ДОБАВИТЬ НОВЫЕ ШТАМПЫ" - создаем новые таблицы для всех рамок
                                     ed.WriteMessage($"\n\n  === РЕЖИМ: ДОБАВЛЕНИЕ НОВЫХ ШТАМПОВ ===");
-                                    ed.WriteMessage($"\n  Создание таблиц для всех {remainingFrames.Count} рамок...");
-                                    tableByFrameMap.Clear(); // Очищаем, будем заполнять заново
+                                    ed.WriteMessage($"\n  Создание таблиц для всех {batchFrames.Count} рамок...");
+                                    frameIndexByTable.Clear(); // Очищаем, будем заполнять заново
 
-                                    for (int i = 0; i < remainingFrames.Count; i++)
+                                    for (int i = 0; i < batchFrames.Count; i++)
                                     {
-                                        var frame = remainingFrames[i];
+                                        var frame = batchFrames[i];
                                         ed.WriteMessage($"\n  Создание штампа для рамки #{i + 1}: {frame.FormatName}, Scale={frame.Scale}");
                                         
                                         var newTableId = StampTableService.CreateGostStampTable(db, tx, frame, stampParams.SelectedFont, stampParams, ed);
                                         
                                         if (newTableId != ObjectId.Null)
                                         {
-                                            tableByFrameMap[newTableId] = i;
+                                            frameIndexByTable[newTableId] = i;
                                             stampCreatedCount++;
                                         }
                                     }
@@ -790,10 +790,10 @@ namespace FindFramesPlugin
                                 {
                                     // РЕЖИМ "РЕДАКТИРОВАТЬ СУЩЕСТВУЮЩИЕ" - обновляем таблицы
                                     ed.WriteMessage($"\n\n  === РЕЖИМ: РЕДАКТИРОВАНИЕ СУЩЕСТВУЮЩИХ ШТАМПОВ ===");
-                                    ed.WriteMessage($"\n  Найдено таблиц для редактирования: {tableByFrameMap.Count}");
+                                    ed.WriteMessage($"\n  Найдено таблиц для редактирования: {frameIndexByTable.Count}");
                                     
                                     // Если не нашли таблицы - показываем сообщение
-                                    if (tableByFrameMap.Count == 0)
+                                    if (frameIndexByTable.Count == 0)
                                     {
                                         ed.WriteMessage($"\n  ВНИМАНИЕ: Табличные штампы не найдены!");
                                         ed.WriteMessage($"\n  Используйте режим 'Добавить табличные штампы' для создания новых.");
@@ -812,18 +812,18 @@ namespace FindFramesPlugin
                                 // ========== ЗАПОЛНЕНИЕ ШТАМПОВ ==========
                                 // Упрощенный FIFO: сортируем таблицы по frameIndex только для логического порядка нумерации
                                 // НЕ сопоставляем геометрически - просто последовательно применяем шаблон
-                                var sortedTableByFrameMap = tableByFrameMap.OrderBy(kvp => kvp.Value).ToList();
+                                var sortedFrameIndexByTable = frameIndexByTable.OrderBy(kvp => kvp.Value).ToList();
                                 
-                                int totalStamps = sortedTableByFrameMap.Count;
+                                int totalStamps = sortedFrameIndexByTable.Count;
 
                                 ed.WriteMessage($"\n\n=== ШАГ 3: ЗАПОЛНЕНИЕ ШТАМПОВ ===");
-                                ed.WriteMessage($"\n  Таблиц для обработки: {sortedTableByFrameMap.Count}");
+                                ed.WriteMessage($"\n  Таблиц для обработки: {sortedFrameIndexByTable.Count}");
                                 ed.WriteMessage($"\n  Режим: {stampParams.Mode}");
 
-                                for (int tableIdx = 0; tableIdx < sortedTableByFrameMap.Count; tableIdx++)
+                                for (int tableIdx = 0; tableIdx < sortedFrameIndexByTable.Count; tableIdx++)
                                 {
-                                    var tableId = sortedTableByFrameMap[tableIdx].Key;
-                                    int frameIndex = sortedTableByFrameMap[tableIdx].Value; // Индекс формата из назначения при создании
+                                    var tableId = sortedFrameIndexByTable[tableIdx].Key;
+                                    int frameIndex = sortedFrameIndexByTable[tableIdx].Value; // Индекс формата из назначения при создании
                                     int stampNumber = tableIdx + 1; // Номер листа (1-N по порядку таблиц)
 
                                     try
@@ -897,7 +897,7 @@ namespace FindFramesPlugin
                                         ed.WriteMessage("\n  Подготовка таблицы...");
 
                                         int reducedCount = 0;
-                                        var frameInfo = remainingFrames[frameIndex];
+                                        var frameInfo = batchFrames[frameIndex];
 
                                         // Шаг 1: Одинаковые margins для ВСЕХ ячеек (0.8), чтобы
                                         // все строки сохранили одинаковую высоту
@@ -1148,8 +1148,8 @@ namespace FindFramesPlugin
                     }
 
                     string compMsg = IsCancellationRequested
-                        ? $"Операция отменена!\n\nНайдено рамок: {remainingFrames.Count}\nСоздано листов: {totalCreated}"
-                        : $"Готово!\n\nНайдено рамок: {remainingFrames.Count}\nСоздано листов: {totalCreated}";
+                        ? $"Операция отменена!\n\nНайдено рамок: {batchFrames.Count}\nСоздано листов: {totalCreated}"
+                        : $"Готово!\n\nНайдено рамок: {batchFrames.Count}\nСоздано листов: {totalCreated}";
                     ed.WriteMessage($"\n\n{compMsg}\n");
 
                     if (CurrentProgressDialog != null)

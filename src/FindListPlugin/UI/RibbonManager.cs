@@ -238,7 +238,7 @@ namespace FindFramesPlugin.RibbonUI
                 // Если включили редактирование штампа, запускаем команду параметров штампа
                 if (_config.EditStamp)
                 {
-                    var doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+                    var doc = Application.DocumentManager.MdiActiveDocument;
                     if (doc != null)
                     {
                         // Вызываем команду EDITSTAMPPARAMETERS
@@ -610,7 +610,7 @@ namespace FindFramesPlugin.RibbonUI
                 Autodesk.AutoCAD.ApplicationServices.DocumentCollection docManager = null;
                 try
                 {
-                    docManager = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager;
+                    docManager = Application.DocumentManager;
                     File.AppendAllText(logFile,
                         $"{DateTime.Now:HH:mm:ss} - DocumentManager: {(docManager != null ? "OK" : "NULL")}\n");
                 }
