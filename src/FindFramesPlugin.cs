@@ -307,7 +307,7 @@ namespace FindFramesPlugin
             if (CurrentConfig.SelectedScale > 0) return true;
 
             // Единое диалоговое окно: выбор масштаба + кнопка "Определить по рамке"
-            var dlg = new FindListPlugin.UI.ScaleDetectionDialog();
+            using var dlg = new FindListPlugin.UI.ScaleDetectionDialog();
             var owner = new WindowWrapper(Application.MainWindow.Handle);
             var result = dlg.ShowDialog(owner);
 
@@ -327,7 +327,7 @@ namespace FindFramesPlugin
             CurrentConfig.SelectedScale = measured;
             DrawingScaleStorage.Save(dwgFilePath, measured);
             _ribbonManager?.UpdateScaleCombo(measured);
-            ed.WriteMessage($"\nМасштаб установлен: 1:{measured:0}");
+            ed.WriteMessage($"\nМасштаб установлен: 1:{measured:0.##}");
             return true;
         }
 
@@ -445,7 +445,7 @@ namespace FindFramesPlugin
                 return 0;
             }
 
-            string scaleStr = bestScale >= 1 ? $"1:{bestScale:0}" : $"{1.0 / bestScale:0}:1";
+            string scaleStr = bestScale >= 1 ? $"1:{bestScale:0.##}" : $"{1.0 / bestScale:0}:1";
 
             // Confirmation
             var msg = $"Определён масштаб {scaleStr}.\n\nИспользовать масштаб {scaleStr} для поиска рамок?";
@@ -1187,7 +1187,7 @@ namespace FindFramesPlugin
         {
             try
             {
-                var dialog = new FindListPlugin.UI.PaperMismatchDialog(mismatched);
+                using var dialog = new FindListPlugin.UI.PaperMismatchDialog(mismatched);
                 var mainWindow = new WindowWrapper(Application.MainWindow.Handle);
                 dialog.ShowDialog(mainWindow);
             }

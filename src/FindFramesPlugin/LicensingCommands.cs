@@ -33,7 +33,7 @@ namespace FindFramesPlugin
         {
             try
             {
-                var dlg = new LicenseActivationDialog(GetLicenseManager());
+                using var dlg = new LicenseActivationDialog(GetLicenseManager());
 
                 // Показываем диалог модально (без WinForms Application.Run)
                 Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(dlg);
@@ -61,7 +61,8 @@ namespace FindFramesPlugin
             try
             {
                 // Показываем диалог модально (без WinForms Application.Run)
-                Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(new LicenseInfoDialog(GetLicenseManager()));
+                using var dlg = new LicenseInfoDialog(GetLicenseManager());
+                Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(dlg);
             }
             catch (System.Exception ex)
             {

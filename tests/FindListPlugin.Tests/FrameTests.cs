@@ -68,13 +68,26 @@ namespace FindListPlugin.Tests
         public void ScaleNotSet_MeasuredByTwoClicks_IsConfirmedAndSavedForDrawing()
         {
             var doc = Acad.Open("frames.txt");
-            Acad.OnDialog<ScaleDetectionDialog>(d => Acad.Click(d, "Определить по двум точкам"));
+            ScaleDetectionDialog shown = null;
+            Acad.OnDialog<ScaleDetectionDialog>(d =>
+            {
+                shown = d;
+                Acad.Click(d, "Определить по двум точкам");
+            });
             Acad.AnswerMessageBox(DialogResult.Yes);
             string output = Acad.Run("FINDFRAMES", new[] { "0,0", "4200,0" });
 
             Assert.Contains("Масштаб установлен: 1:10", output);
             Assert.Contains("=== Найдено рамок: 2 ===", output);
             Assert.Equal(10, DrawingScaleStorage.Load(doc.Database.Filename));
+            Assert.True(shown.IsDisposed);
+
+            // Сторона A4 при 1:2.5 — масштаб не округляется
+            doc = Acad.Open("frames.txt");
+            Acad.OnDialog<ScaleDetectionDialog>(d => Acad.Click(d, "Определить по двум точкам"));
+            Acad.AnswerMessageBox(DialogResult.Yes);
+            Assert.Contains("Масштаб установлен: 1:2.5", Acad.Run("FINDFRAMES", new[] { "0,0", "742.5,0" }));
+            Assert.Equal(2.5, DrawingScaleStorage.Load(doc.Database.Filename));
         }
 
         [Fact]

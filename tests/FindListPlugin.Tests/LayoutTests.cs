@@ -117,8 +117,10 @@ namespace FindListPlugin.Tests
         {
             var doc = Acad.Open("paper.txt", 10);
             string[] rows = null;
+            PaperMismatchDialog shown = null;
             Acad.OnDialog<PaperMismatchDialog>(d =>
             {
+                shown = d;
                 rows = Acad.AllControls(d).OfType<System.Windows.Forms.ListView>().Single().Items
                     .Cast<System.Windows.Forms.ListViewItem>()
                     .Select(i => string.Join(";", i.SubItems.Cast<System.Windows.Forms.ListViewItem.ListViewSubItem>().Select(s => s.Text)))
@@ -130,6 +132,17 @@ namespace FindListPlugin.Tests
             Assert.Equal(new[] { "Лист_02_A4x3;A4x3;297x630;не найдена;—" }, rows);
             Assert.Equal("UserDefinedMetric_(891.00_x_420.00_MM)", Acad.Layout("Лист_01_A3x3").CanonicalMediaName);
             Assert.Contains("Лист_02_A4x3", Acad.LayoutNames(doc.Database));
+            Assert.True(shown.IsDisposed);
+
+            // Лист с тем же именем уже есть: в списке — имя созданного листа
+            Acad.OnDialog<PaperMismatchDialog>(d =>
+            {
+                rows = Acad.AllControls(d).OfType<System.Windows.Forms.ListView>().Single().Items
+                    .Cast<System.Windows.Forms.ListViewItem>().Select(i => i.Text).ToArray();
+                d.Close();
+            });
+            Acad.Run("FINDANDCREATELAYOUTS");
+            Assert.Equal(new[] { "Лист_02_A4x3_1" }, rows);
         }
 
         [Fact]

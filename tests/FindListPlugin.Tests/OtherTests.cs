@@ -38,6 +38,10 @@ namespace FindListPlugin.Tests
             var cell = Acad.ModelSpace<Table>(doc.Database).Single().Cells[0, 0];
             Assert.Equal(isocpeur, cell.TextStyleId);
             Assert.Equal("{Ячейка}", cell.TextString);
+            Assert.Contains("Изменено таблиц (штампов): 1", output);
+
+            // Повторная замена: таблица уже в нужном шрифте
+            Assert.Contains("Изменено таблиц (штампов): 0", Acad.Run("SETISOCPEUR"));
         }
 
         [Fact]
@@ -99,8 +103,10 @@ namespace FindListPlugin.Tests
             {
                 server.StandardOutput.ReadLine(); // сервер слушает
                 string shown = null;
+                LicenseActivationDialog activation = null;
                 Acad.OnDialog<LicenseActivationDialog>(d =>
                 {
+                    activation = d;
                     Acad.AllControls(d).OfType<TextBox>().Single().Text = "AAAA-BBBB-CCCC";
                     Acad.Click(d, "Активировать");
                     shown = string.Join("\n", Acad.AllControls(d).OfType<Label>().Select(l => l.Text));
@@ -110,17 +116,21 @@ namespace FindListPlugin.Tests
 
                 Assert.Contains("Лицензия отклонена", shown);
                 Assert.DoesNotContain("успешно активирована", output);
+                Assert.True(activation.IsDisposed);
                 var manager = new LicenseManager("FindListPlugin", "YOUR_PLUGIN_ID", "https://license.example");
                 Assert.False(manager.HasValidLicense());
 
                 string info = null;
+                LicenseInfoDialog infoDialog = null;
                 Acad.OnDialog<LicenseInfoDialog>(d =>
                 {
+                    infoDialog = d;
                     info = string.Join("\n", Acad.AllControls(d).Select(c => c.Text));
                     d.Close();
                 });
                 Acad.Run("SHOWLICENSEINFO");
                 Assert.Contains("не активирована", info);
+                Assert.True(infoDialog.IsDisposed);
             }
             finally
             {

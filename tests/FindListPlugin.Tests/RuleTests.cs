@@ -24,6 +24,7 @@ namespace FindListPlugin.Tests
             Assert.Equal("03_Разрез 1_1 _ план_ очень длинн", service.GenerateLayoutName(
                 new FrameInfo { SheetName = "Разрез 1:1 / план? очень длинное название листа", SheetCode = "К-1" }, 3));
             Assert.Equal("12_К-1", service.GenerateLayoutName(new FrameInfo { SheetCode = "К-1", FormatName = "A3" }, 12));
+            Assert.Equal("07_АР_1_2", service.GenerateLayoutName(new FrameInfo { SheetCode = "АР:1/2" }, 7));
             Assert.Equal("Лист_05_A3", service.GenerateLayoutName(new FrameInfo { FormatName = "A3" }, 5));
         }
 
@@ -40,6 +41,10 @@ namespace FindListPlugin.Tests
             Assert.Equal("5000,5000 0,5000 5000,0 0,0", order("RightToLeft", "TopToBottom"));
             Assert.Equal("0,0 5000,0 0,5000 5000,5000", order("LeftToRight", "BottomToTop"));
             Assert.Equal("5000,0 0,0 5000,5000 0,5000", order("RightToLeft", "BottomToTop"));
+
+            // Низ рамок одного ряда чуть различается — ряд всё равно один, слева направо
+            frames = new List<FrameInfo> { Frame(5000, 510), Frame(0, 490) };
+            Assert.Equal("0,490 5000,510", order("LeftToRight", "TopToBottom"));
         }
 
         [Fact]

@@ -319,8 +319,8 @@ namespace FindFramesPlugin.Services
                             Cell cell = table.Cells[r, c];
 
                             // Сбрасываем текстовый стиль ячейки
+                            anyChange |= cell.TextStyleId != targetStyleId;
                             cell.TextStyleId = targetStyleId;
-                            anyChange = true;
 
                             // Чистим только конфликтные \f...; оставляем \H, \W, \C и другие форматы
                             try
@@ -330,7 +330,10 @@ namespace FindFramesPlugin.Services
                                 {
                                     string cleanedText = RemoveMTextFontFormatting(cellText);
                                     if (cleanedText != cellText)
+                                    {
                                         cell.TextString = cleanedText;
+                                        anyChange = true;
+                                    }
                                 }
                             }
                             catch

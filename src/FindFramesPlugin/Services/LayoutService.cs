@@ -32,7 +32,7 @@ namespace FindFramesPlugin.Services
             }
             else if (!string.IsNullOrEmpty(frame.SheetCode))
             {
-                return $"{index:D2}_{frame.SheetCode}";
+                return $"{index:D2}_{Regex.Replace(frame.SheetCode, @"[<>:""/\\|?*]", "_")}";
             }
             else
             {
@@ -68,7 +68,7 @@ namespace FindFramesPlugin.Services
             try { if (oldSysvar != null) Application.SetSystemVariable("LAYOUTREGENCTL", oldSysvar); } catch { }
             
             var availablePlotters = _plotterService.GetAvailablePlotters();
-            PlotSettings plotSet = BuildPlotSettings(frame, layoutName, config, availablePlotters, ed);
+            PlotSettings plotSet = BuildPlotSettings(frame, finalLayoutName, config, availablePlotters, ed);
             
             try
             {
@@ -138,7 +138,7 @@ namespace FindFramesPlugin.Services
                         existingViewport.Height = viewportHeight;
                         existingViewport.ViewCenter = new Point2d(frameCenter.X, frameCenter.Y);
                         existingViewport.ViewHeight = frame.Height;
-                        existingViewport.CustomScale = 1.0 / frame.Scale;
+                        existingViewport.CustomScale = 1.0 / scale;
 
                         existingViewport.Locked = true;
                     }
@@ -156,7 +156,7 @@ namespace FindFramesPlugin.Services
                         vp.Height = viewportHeight;
                         vp.ViewCenter = new Point2d(frameCenter.X, frameCenter.Y);
                         vp.ViewHeight = frame.Height;
-                        vp.CustomScale = 1.0 / frame.Scale;
+                        vp.CustomScale = 1.0 / scale;
 
                         vp.Locked = true;
                         btr.AppendEntity(vp);

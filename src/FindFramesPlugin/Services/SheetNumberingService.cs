@@ -16,12 +16,22 @@ namespace FindFramesPlugin.Services
                 return frames;
             
             double tolerance = 100 * scale;
+
+            // Ряд рамки — низ нижней рамки ряда: рамки, чей низ выше него не более чем на tolerance, в том же ряду
+            var rowY = new Dictionary<FrameInfo, double>();
+            double rowStart = double.NegativeInfinity;
+            foreach (var f in frames.OrderBy(f => f.MinPoint.Y))
+            {
+                if (f.MinPoint.Y - rowStart > tolerance)
+                    rowStart = f.MinPoint.Y;
+                rowY[f] = rowStart;
+            }
             
             if (stampParams.VerticalDirection == "TopToBottom" && stampParams.HorizontalDirection == "LeftToRight")
             {
                 // Сверху вниз, слева направо
                 return frames
-                    .OrderByDescending(f => Math.Round(f.MinPoint.Y / tolerance))
+                    .OrderByDescending(f => rowY[f])
                     .ThenBy(f => Math.Round(f.MinPoint.X / tolerance))
                     .ThenByDescending(f => f.MinPoint.Y)
                     .ThenBy(f => f.MinPoint.X)
@@ -31,7 +41,7 @@ namespace FindFramesPlugin.Services
             {
                 // Сверху вниз, справа налево
                 return frames
-                    .OrderByDescending(f => Math.Round(f.MinPoint.Y / tolerance))
+                    .OrderByDescending(f => rowY[f])
                     .ThenByDescending(f => Math.Round(f.MinPoint.X / tolerance))
                     .ThenByDescending(f => f.MinPoint.Y)
                     .ThenByDescending(f => f.MinPoint.X)
@@ -41,7 +51,7 @@ namespace FindFramesPlugin.Services
             {
                 // Снизу вверх, слева направо
                 return frames
-                    .OrderBy(f => Math.Round(f.MinPoint.Y / tolerance))
+                    .OrderBy(f => rowY[f])
                     .ThenBy(f => Math.Round(f.MinPoint.X / tolerance))
                     .ThenBy(f => f.MinPoint.Y)
                     .ThenBy(f => f.MinPoint.X)
@@ -51,7 +61,7 @@ namespace FindFramesPlugin.Services
             {
                 // Снизу вверх, справа налево (default)
                 return frames
-                    .OrderBy(f => Math.Round(f.MinPoint.Y / tolerance))
+                    .OrderBy(f => rowY[f])
                     .ThenByDescending(f => Math.Round(f.MinPoint.X / tolerance))
                     .ThenBy(f => f.MinPoint.Y)
                     .ThenByDescending(f => f.MinPoint.X)
